@@ -293,7 +293,7 @@ namespace OneDriveClassifier
                     {
                         connString.IntegratedSecurity = false;
                         connString.UserID = SQLUserName;
-                        connString.Password = SysazoDDCPro.SysazoEncryption.DecryptString(SQLPassword);
+                        connString.Password = SysazoEncryption.DecryptString(SQLPassword);
                     }
                     connString.InitialCatalog = DbName;
 
@@ -332,7 +332,7 @@ namespace OneDriveClassifier
                 if (int.Parse(IsWindowsAuth) == 0)
                 {
                     dbInfo.WindowsAuthentication = false;
-                    SQLPassword = SysazoDDCPro.SysazoEncryption.DecryptString(SQLPassword);
+                    SQLPassword = SysazoEncryption.DecryptString(SQLPassword);
                 }
                 dbInfo.ServerName = serverName;
                 dbInfo.DatabaseName = DbName;
@@ -1085,7 +1085,7 @@ namespace OneDriveClassifier
 
                                                         if (!string.IsNullOrEmpty(errorStatus))
                                                         {
-                                                            OneDriveDbManager.LoadOneDriveFailedDataIntoFile(errorStatus, ObjProfile.Name, ".tmp");
+                                                            OneDriveDbManager.LoadOneDriveFailedDataIntoFile(errorStatus, ObjProfile.Name, ".txt");
                                                             errorStatus = string.Empty;
                                                             WriteErrorLog("ODReclassification", "Failed records processed");
                                                         }
@@ -1884,17 +1884,11 @@ namespace OneDriveClassifier
                                                         long totalCount = 0;
                                                         string classificationType = "";
                                                         string complianceTagging = "";
-                                                        // One PatternElement instance is reused for every
-                                                        // pattern, so every map entry ends up referring to
-                                                        // the same object holding the last pattern's values.
-                                                        // The totals are still per pattern because they are
-                                                        // summed inside the loop, before the next pattern
-                                                        // overwrites the fields.
-                                                        PatternElement patternEl = new PatternElement();
                                                         foreach (PatternSPDDC patternSP in patListSPDDC)
                                                         {
                                                             if (!string.IsNullOrEmpty(patternSP.Name))
                                                             {
+                                                                PatternElement patternEl = new PatternElement();
                                                                 patternEl.RiskLevel = patternSP.RiskLevel;
                                                                 patternEl.Confidence = patternSP.Confidence;
                                                                 patternEl.count = patternSP.Count;

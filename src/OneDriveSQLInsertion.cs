@@ -358,7 +358,7 @@ namespace OneDriveClassifier
                 {
                     m_DBInfo.WindowsAuthentication = false;
                     m_DBInfo.UserName = strUserName;
-                    m_DBInfo.Password = SysazoDDCPro.SysazoEncryption.DecryptString(strPassword);
+                    m_DBInfo.Password = SysazoEncryption.DecryptString(strPassword);
                 }
                 m_DBInfo.DatabaseName = strDBName;
                 bRetVal = true;
@@ -587,7 +587,7 @@ namespace OneDriveClassifier
                             sqlComm.CommandText = string.Format(@"if not Exists(select {0} from {1} where {0} = @server)
                                                                 begin
                                                                 insert into {1}([{0}]) Values(@server)
-                                                                end", "OneDriveServer", "OneDriveServerDetails");
+                                                                end", "SharePointServer", "SharePointServerDetails");
                             sqlComm.Parameters.AddWithValue("@server", strSharePointServer);
                             try
                             {

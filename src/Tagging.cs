@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Net;
-using DataProvider;
 using System.Data;
 using Microsoft.SharePoint.Client;
 using System.Collections;
@@ -324,7 +323,7 @@ namespace OneDriveClassifier
             // case-sensitive; otherwise the result is empty.
             if (listItem.File.Name == strfileName)
             {
-                strTag = listItem["SysazoSPDDC"].ToString();
+                strTag = listItem["LSTag1"].ToString();
             }
             context.Load(listItem);
             ExecuteQueryWithIncrementalRetry(context, 5, 30000, "GetTaxonomyField4");
@@ -698,9 +697,6 @@ namespace OneDriveClassifier
             try
             {
                 string TagString = string.Empty;
-                // This one PatternElement instance is reused for every entry added to the
-                // dictionary, so all entries share the values of the last pattern processed.
-                PatternElement objPattern = new PatternElement();
                 Dictionary<string, PatternElement> dictPatterns = new Dictionary<string, PatternElement>();
                 if (listTagString != null)
                 {
@@ -726,6 +722,7 @@ namespace OneDriveClassifier
                                     {
                                         if (!string.IsNullOrEmpty(value.Name))
                                         {
+                                            PatternElement objPattern = new PatternElement();
                                             objPattern.RiskLevel = value.RiskLevel;
                                             objPattern.Confidence = value.Confidence;
                                             objPattern.count = value.Count;
@@ -744,7 +741,7 @@ namespace OneDriveClassifier
                         // If none of the entries yielded a named pattern, the result stays empty.
                         if (dictPatterns.Count != 0)
                         {
-                            TagString = GetSerializeString(dictPatterns);
+                            TagString = GetSerializeString(dictPatterns, bForDB);
                         }
                     }
                 }

@@ -1,0 +1,11 @@
+namespace OneDriveClassifier
+{
+    public enum SPSecurableObjectTypes
+    {
+        SiteCollection,
+        Web,
+        List,
+        Folder,
+        ListItem
+    }
+}
