@@ -6,7 +6,7 @@ dotnet build OneDriveClassifier.slnx -nologo -v q
 export MONO_IOMAP=all
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 set +e
-mono "$runner" tests/bin/Debug/net48/OneDriveClassifier.Tests.dll -noshadow -parallel none | tee /tmp/onedrive-tests.log
+mono "$runner" tests/bin/Debug/net48/OneDriveClassifier.Tests.dll -noshadow -noappdomain -parallel none | tee /tmp/onedrive-tests.log
 status=${PIPESTATUS[0]}
 set -e
 summary=$(grep -o 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*, Skipped: [0-9]*' /tmp/onedrive-tests.log | tail -n 1)
