@@ -5,6 +5,7 @@ cd "$(dirname "$0")"
 dotnet build OneDriveClassifier.slnx -nologo -v q
 export MONO_IOMAP=all
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+# -noappdomain: the code reads Assembly.GetEntryAssembly(), which is null in a test AppDomain.
 set +e
 mono "$runner" tests/bin/Debug/net48/OneDriveClassifier.Tests.dll -noshadow -noappdomain -parallel none | tee /tmp/onedrive-tests.log
 status=${PIPESTATUS[0]}
