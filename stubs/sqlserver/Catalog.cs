@@ -31,18 +31,6 @@ namespace SqlServerStandIn
     /// </summary>
     internal class Catalog
     {
-        private static readonly HashSet<string> s_NotTables = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-        {
-            "FROM", "INTO", "TOP", "SET", "WHERE", "SELECT", "VALUES", "AS", "OUTPUT", "WITH", "STATISTICS",
-            "DEFAULT", "EXEC", "EXECUTE", "OPENROWSET", "OPENQUERY", "OPENXML", "OPENJSON", "OPENDATASOURCE",
-            "AND", "OR", "ON", "BEGIN", "END", "NULL", "NOT"
-        };
-
-        private static readonly HashSet<string> s_OldSystemTables = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-        {
-            "sysobjects", "syscolumns", "sysindexes", "sysdatabases", "sysusers", "systypes", "syscomments"
-        };
-
         private readonly string m_DataFolder;
         private readonly object m_Lock = new object();
         private readonly Dictionary<string, Dictionary<string, TableDef>> m_Databases =
@@ -53,9 +41,9 @@ namespace SqlServerStandIn
             m_DataFolder = strDataFolder;
         }
 
-        public string PathFor(string strDatabase)
+        private string PathFor(string strDatabase)
         {
-            return Path.Combine(m_DataFolder, Journal.FileName(strDatabase) + ".catalog.txt");
+            return Path.Combine(m_DataFolder, strDatabase + ".catalog.txt");
         }
 
         public TableDef Find(string strDatabase, string strTable)
@@ -80,28 +68,18 @@ namespace SqlServerStandIn
             for (int i = 0; i < lstTokens.Count && strUnknown == null; i++)
             {
                 SqlToken token = lstTokens[i];
-                if (token.IsWord("CREATE") && i + 1 < lstTokens.Count && lstTokens[i + 1].IsWord("TABLE"))
+                if (token.IsWord("CREATE") && lstTokens[i + 1].IsWord("TABLE"))
                 {
-                    TableDef table = ParseCreateTable(lstTokens, i + 2, out i);
-                    if (table != null && !table.Name.StartsWith("#"))
-                    {
-                        lstCreated.Add(table);
-                    }
+                    i += 2;
+                    lstCreated.Add(ParseCreateTable(lstTokens, ref i));
                 }
-                else if (token.IsWord("FROM") || token.IsWord("INTO") || token.IsWord("UPDATE") || token.IsWord("DELETE"))
+                else if ((token.IsWord("FROM") || token.IsWord("INTO") || token.IsWord("UPDATE") || token.IsWord("DELETE"))
+                    && i + 1 < lstTokens.Count && lstTokens[i + 1].IsName && !lstTokens[i + 1].IsWord("FROM"))
                 {
-                    if (i + 1 >= lstTokens.Count || !lstTokens[i + 1].IsName || (!lstTokens[i + 1].Quoted && s_NotTables.Contains(lstTokens[i + 1].Text)))
-                    {
-                        continue;
-                    }
-                    int nEnd;
-                    string strDbPart;
-                    string strTable = ReadName(lstTokens, i + 1, out nEnd, out strDbPart);
-                    if (token.IsWord("FROM") && nEnd < lstTokens.Count && lstTokens[nEnd].Text == "(")
-                    {
-                        continue;   // a table-valued function
-                    }
-                    if (strTable != null && !IsKnown(strDbPart ?? strDatabase, strTable, lstCreated))
+                    int nName = i + 1;
+                    string strTable = ReadName(lstTokens, ref nName);
+                    if (strTable != null && !lstCreated.Any(t => t.Name.Equals(strTable, StringComparison.OrdinalIgnoreCase))
+                        && Find(strDatabase, strTable) == null)
                     {
                         strUnknown = strTable;
                     }
@@ -115,93 +93,43 @@ namespace SqlServerStandIn
         }
 
         /// <summary>
-        /// The table named at lstTokens[nStart], brackets and a dbo. prefix stripped; null for @variables,
-        /// #temporary tables and system tables. strDbPart is the database of a three-part name.
+        /// The table named from lstTokens[i] on: the last part of a [schema.]name, brackets stripped; null for the
+        /// system views the project reads (sys.*, sysobjects). i ends on the name's last token.
         /// </summary>
-        public static string ReadName(List<SqlToken> lstTokens, int nStart, out int nEnd, out string strDbPart)
+        public static string ReadName(List<SqlToken> lstTokens, ref int i)
         {
-            List<string> lstParts = new List<string>();
-            int i = nStart;
-            while (i < lstTokens.Count && (lstTokens[i].IsName || lstTokens[i].Text == "."))
+            string strSchema = "";
+            while (i + 2 < lstTokens.Count && lstTokens[i + 1].Text == "." && lstTokens[i + 2].IsName)
             {
-                if (lstTokens[i].Text == ".")
-                {
-                    if (lstParts.Count == 0 || lstTokens[i - 1].Text == ".")
-                    {
-                        lstParts.Add("");
-                    }
-                }
-                else
-                {
-                    if (i > nStart && lstTokens[i - 1].Text != ".")
-                    {
-                        break;
-                    }
-                    lstParts.Add(lstTokens[i].Text);
-                }
-                i++;
+                strSchema = lstTokens[i].Text;
+                i += 2;
             }
-            nEnd = i;
-            strDbPart = null;
-            if (lstParts.Count == 0)
+            string strName = lstTokens[i].Text;
+            if (strSchema.Equals("sys", StringComparison.OrdinalIgnoreCase) || strName.Equals("sysobjects", StringComparison.OrdinalIgnoreCase))
             {
                 return null;
             }
-            string strName = lstParts[lstParts.Count - 1];
-            string strSchema = lstParts.Count > 1 ? lstParts[lstParts.Count - 2] : "";
-            if (lstParts.Count > 2 && lstParts[lstParts.Count - 3] != "")
-            {
-                strDbPart = lstParts[lstParts.Count - 3];
-            }
-            if (strName.StartsWith("@") || strName.StartsWith("#") || strName == "")
-            {
-                return null;
-            }
-            if (strSchema.Equals("sys", StringComparison.OrdinalIgnoreCase)
-                || strSchema.Equals("INFORMATION_SCHEMA", StringComparison.OrdinalIgnoreCase)
-                || ((strSchema == "" || strSchema.Equals("dbo", StringComparison.OrdinalIgnoreCase)) && s_OldSystemTables.Contains(strName)))
-            {
-                return null;
-            }
-            if (strSchema == "" || strSchema.Equals("dbo", StringComparison.OrdinalIgnoreCase))
-            {
-                return strName;
-            }
-            return strSchema + "." + strName;
+            return strName;
         }
 
-        private bool IsKnown(string strDatabase, string strTable, List<TableDef> lstCreated)
+        /// <summary>CREATE TABLE name ( column, ..., CONSTRAINT ... ); i ends on the closing parenthesis.</summary>
+        private static TableDef ParseCreateTable(List<SqlToken> lstTokens, ref int i)
         {
-            return lstCreated.Any(t => t.Name.Equals(strTable, StringComparison.OrdinalIgnoreCase)) || Find(strDatabase, strTable) != null;
-        }
-
-        private static TableDef ParseCreateTable(List<SqlToken> lstTokens, int nStart, out int nLast)
-        {
-            int nEnd;
-            string strDbPart;
-            string strName = ReadName(lstTokens, nStart, out nEnd, out strDbPart);
-            nLast = nEnd - 1;
-            if (strName == null || nEnd >= lstTokens.Count || lstTokens[nEnd].Text != "(")
-            {
-                return null;
-            }
-            TableDef table = new TableDef { Name = strName };
+            TableDef table = new TableDef { Name = ReadName(lstTokens, ref i) };
             List<SqlToken> lstItem = new List<SqlToken>();
             int nDepth = 0;
-            for (int i = nEnd + 1; i < lstTokens.Count; i++)
+            for (i += 2; i < lstTokens.Count; i++)
             {
                 string strText = lstTokens[i].Quoted ? null : lstTokens[i].Text;
                 if (nDepth == 0 && (strText == "," || strText == ")"))
                 {
-                    ColumnDef column = ParseColumn(lstItem);
-                    if (column != null)
+                    if (lstItem.Count > 1 && !lstItem[0].IsWord("CONSTRAINT"))
                     {
-                        table.Columns.Add(column);
+                        table.Columns.Add(ParseColumn(lstItem));
                     }
                     lstItem.Clear();
                     if (strText == ")")
                     {
-                        nLast = i;
                         break;
                     }
                     continue;
@@ -212,30 +140,15 @@ namespace SqlServerStandIn
             return table;
         }
 
+        /// <summary>name type[(n|max)] [IDENTITY(1,1)] [NOT] NULL</summary>
         private static ColumnDef ParseColumn(List<SqlToken> lstItem)
         {
-            if (lstItem.Count < 2 || !lstItem[0].IsName || !lstItem[1].IsName || lstItem[1].IsWord("AS"))
-            {
-                return null;    // a table constraint, or a computed column
-            }
-            string strFirst = lstItem[0].Quoted ? "" : lstItem[0].Text.ToUpperInvariant();
-            if (strFirst == "CONSTRAINT" || strFirst == "PRIMARY" || strFirst == "UNIQUE" || strFirst == "FOREIGN"
-                || strFirst == "CHECK" || strFirst == "INDEX" || strFirst == "PERIOD")
-            {
-                return null;
-            }
             ColumnDef column = new ColumnDef { Name = lstItem[0].Text, Type = lstItem[1].Text.ToLowerInvariant() };
-            int i = 2;
-            if (i < lstItem.Count && lstItem[i].Text == "(")
+            if (lstItem.Count > 3 && lstItem[2].Text == "(")
             {
-                StringBuilder sb = new StringBuilder("(");
-                for (i++; i < lstItem.Count && lstItem[i].Text != ")"; i++)
-                {
-                    sb.Append(lstItem[i].Text.ToLowerInvariant());
-                }
-                column.Type += sb.Append(")").ToString();
+                column.Type += "(" + lstItem[3].Text.ToLowerInvariant() + ")";
             }
-            for (; i < lstItem.Count; i++)
+            for (int i = 2; i < lstItem.Count; i++)
             {
                 if (lstItem[i].IsWord("IDENTITY"))
                 {
@@ -332,14 +245,13 @@ namespace SqlServerStandIn
     }
 
     /// <summary>
-    /// A word, a [quoted] or "quoted" name, a string literal or one punctuation character of T-SQL text;
-    /// comments and white space are dropped.
+    /// A word, a [quoted] name, a string literal (as ') or one punctuation character of T-SQL text;
+    /// white space is dropped.
     /// </summary>
     internal class SqlToken
     {
         public string Text;
         public bool Quoted;
-        public bool IsString;
         public bool IsName;
 
         public bool IsWord(string strWord)
@@ -351,40 +263,26 @@ namespace SqlServerStandIn
         {
             List<SqlToken> lstTokens = new List<SqlToken>();
             int i = 0;
-            int n = strSql.Length;
-            while (i < n)
+            while (i < strSql.Length)
             {
                 char c = strSql[i];
                 if (char.IsWhiteSpace(c))
                 {
                     i++;
                 }
-                else if (c == '-' && i + 1 < n && strSql[i + 1] == '-')
+                else if (c == '[' || c == '\'')
                 {
-                    while (i < n && strSql[i] != '\n')
-                    {
-                        i++;
-                    }
+                    // a doubled quote in a string ends it and starts the next: the same tokens for this walk
+                    int nClose = strSql.IndexOf(c == '[' ? ']' : '\'', i + 1);
+                    nClose = nClose < 0 ? strSql.Length : nClose;
+                    string strText = c == '[' ? strSql.Substring(i + 1, nClose - i - 1) : "'";
+                    lstTokens.Add(new SqlToken { Text = strText, Quoted = c == '[', IsName = c == '[' });
+                    i = nClose + 1;
                 }
-                else if (c == '/' && i + 1 < n && strSql[i + 1] == '*')
-                {
-                    int nClose = strSql.IndexOf("*/", i + 2, StringComparison.Ordinal);
-                    i = nClose < 0 ? n : nClose + 2;
-                }
-                else if (c == '\'' || ((c == 'N' || c == 'n') && i + 1 < n && strSql[i + 1] == '\''))
-                {
-                    i = ReadQuoted(strSql, c == '\'' ? i : i + 1, '\'', out string strText);
-                    lstTokens.Add(new SqlToken { Text = strText, IsString = true });
-                }
-                else if (c == '[' || c == '"')
-                {
-                    i = ReadQuoted(strSql, i, c == '[' ? ']' : '"', out string strText);
-                    lstTokens.Add(new SqlToken { Text = strText, Quoted = true, IsName = true });
-                }
-                else if (char.IsLetterOrDigit(c) || c == '_' || c == '@' || c == '#' || c == '$')
+                else if (char.IsLetterOrDigit(c) || c == '_' || c == '@' || c == '#')
                 {
                     int nStart = i;
-                    while (i < n && (char.IsLetterOrDigit(strSql[i]) || "_@#$".IndexOf(strSql[i]) >= 0))
+                    while (i < strSql.Length && (char.IsLetterOrDigit(strSql[i]) || strSql[i] == '_' || strSql[i] == '@' || strSql[i] == '#'))
                     {
                         i++;
                     }
@@ -397,30 +295,6 @@ namespace SqlServerStandIn
                 }
             }
             return lstTokens;
-        }
-
-        private static int ReadQuoted(string strSql, int nOpen, char cClose, out string strText)
-        {
-            StringBuilder sb = new StringBuilder();
-            int i = nOpen + 1;
-            while (i < strSql.Length)
-            {
-                if (strSql[i] == cClose)
-                {
-                    if (i + 1 < strSql.Length && strSql[i + 1] == cClose)
-                    {
-                        sb.Append(cClose);
-                        i += 2;
-                        continue;
-                    }
-                    i++;
-                    break;
-                }
-                sb.Append(strSql[i]);
-                i++;
-            }
-            strText = sb.ToString();
-            return i;
         }
     }
 }

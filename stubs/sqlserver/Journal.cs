@@ -26,17 +26,7 @@ namespace SqlServerStandIn
 
         public string PathFor(string strDatabase)
         {
-            return Path.Combine(m_DataFolder, FileName(strDatabase) + ".journal.txt");
-        }
-
-        public static string FileName(string strDatabase)
-        {
-            string strName = string.IsNullOrEmpty(strDatabase) ? "master" : strDatabase;
-            foreach (char c in Path.GetInvalidFileNameChars())
-            {
-                strName = strName.Replace(c, '_');
-            }
-            return strName;
+            return Path.Combine(m_DataFolder, strDatabase + ".journal.txt");
         }
 
         public void Batch(string strDatabase, string strText, string strError)
@@ -75,40 +65,18 @@ namespace SqlServerStandIn
             Append(strDatabase, sb.ToString());
         }
 
-        /// <summary>
-        /// Strings as sent, numbers plain, datetime as yyyy-MM-dd HH:mm:ss, null as NULL.
-        /// </summary>
-        public static string Format(object value)
+        /// <summary>Strings as sent, numbers plain, datetime as yyyy-MM-dd HH:mm:ss, null as NULL.</summary>
+        private static string Format(object value)
         {
-            if (value == null || value is DBNull)
+            if (value == null)
             {
                 return "NULL";
-            }
-            if (value is string)
-            {
-                return (string)value;
             }
             if (value is DateTime)
             {
                 return ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
             }
-            if (value is DateTimeOffset)
-            {
-                return ((DateTimeOffset)value).ToString("yyyy-MM-dd HH:mm:ss zzz", CultureInfo.InvariantCulture);
-            }
-            if (value is bool)
-            {
-                return (bool)value ? "1" : "0";
-            }
-            if (value is byte[])
-            {
-                return "0x" + BitConverter.ToString((byte[])value).Replace("-", "");
-            }
-            if (value is IFormattable)
-            {
-                return ((IFormattable)value).ToString(null, CultureInfo.InvariantCulture);
-            }
-            return value.ToString();
+            return Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
         private static string Heading(string strKind, string strError)

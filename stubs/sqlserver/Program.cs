@@ -1,7 +1,6 @@
 // Stand-in for SQL Server: it journals the statements it receives and does not execute T-SQL.
 // This file is the console start: mono SqlServerStandIn.exe <port> <dataFolder>
 using System;
-using System.Threading;
 
 namespace SqlServerStandIn
 {
@@ -19,29 +18,9 @@ namespace SqlServerStandIn
             {
                 nPort = server.Start(nPort);
                 Console.WriteLine("listening on 127.0.0.1," + nPort);
-                Console.Out.Flush();
 
-                // Runs until stdin ends or a line is read, or Ctrl+C.
-                ManualResetEvent evtDone = new ManualResetEvent(false);
-                Console.CancelKeyPress += (sender, e) =>
-                {
-                    e.Cancel = true;
-                    evtDone.Set();
-                };
-                Thread reader = new Thread(() =>
-                {
-                    try
-                    {
-                        Console.In.ReadLine();
-                    }
-                    catch
-                    {
-                    }
-                    evtDone.Set();
-                });
-                reader.IsBackground = true;
-                reader.Start();
-                evtDone.WaitOne();
+                // Runs until stdin ends or a line is read.
+                Console.In.ReadLine();
             }
             return 0;
         }

@@ -17,42 +17,35 @@ namespace SqlServerStandIn
     /// </summary>
     public class StandInServer : IDisposable
     {
-        private readonly string m_DataFolder;
         private readonly Catalog m_Catalog;
         private readonly Journal m_Journal;
         private readonly List<TdsConnection> m_Connections = new List<TdsConnection>();
         private TcpListener m_Listener;
         private Thread m_AcceptThread;
-        private volatile bool m_bStopping;
         private int m_nNextSpid = 51;
 
         public StandInServer(string dataFolder)
         {
-            m_DataFolder = Path.GetFullPath(dataFolder);
-            Directory.CreateDirectory(m_DataFolder);
-            m_Catalog = new Catalog(m_DataFolder);
-            m_Journal = new Journal(m_DataFolder);
+            string strDataFolder = Path.GetFullPath(dataFolder);
+            Directory.CreateDirectory(strDataFolder);
+            m_Catalog = new Catalog(strDataFolder);
+            m_Journal = new Journal(strDataFolder);
         }
 
         /// <summary>Listens on 127.0.0.1 only; port 0 takes a free port. Returns the port.</summary>
         public int Start(int port = 0)
         {
-            m_bStopping = false;
             m_Listener = new TcpListener(IPAddress.Loopback, port);
             m_Listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             m_Listener.Start();
-            m_AcceptThread = new Thread(AcceptLoop) { IsBackground = true, Name = "SqlServerStandIn accept" };
+            m_AcceptThread = new Thread(AcceptLoop) { IsBackground = true };
             m_AcceptThread.Start();
             return ((IPEndPoint)m_Listener.LocalEndpoint).Port;
         }
 
         public void Stop()
         {
-            m_bStopping = true;
-            if (m_Listener != null)
-            {
-                m_Listener.Stop();
-            }
+            m_Listener.Stop();
             lock (m_Connections)
             {
                 foreach (TdsConnection connection in m_Connections)
@@ -64,9 +57,7 @@ namespace SqlServerStandIn
             if (m_AcceptThread != null)
             {
                 m_AcceptThread.Join(5000);
-                m_AcceptThread = null;
             }
-            m_Listener = null;
         }
 
         public void Dispose()
@@ -80,15 +71,9 @@ namespace SqlServerStandIn
             return m_Journal.PathFor(database);
         }
 
-        /// <summary>&lt;dataFolder&gt;/&lt;database&gt;.catalog.txt</summary>
-        public string CatalogPath(string database)
-        {
-            return m_Catalog.PathFor(database);
-        }
-
         private void AcceptLoop()
         {
-            while (!m_bStopping)
+            while (true)
             {
                 TcpClient client;
                 try
@@ -97,12 +82,7 @@ namespace SqlServerStandIn
                 }
                 catch (Exception)
                 {
-                    if (m_bStopping)
-                    {
-                        return;
-                    }
-                    Thread.Sleep(50);
-                    continue;
+                    return;     // Stop
                 }
                 client.NoDelay = true;
                 TdsConnection connection = new TdsConnection(client, m_Catalog, m_Journal, Interlocked.Increment(ref m_nNextSpid));
@@ -119,7 +99,6 @@ namespace SqlServerStandIn
                     }
                 });
                 thread.IsBackground = true;
-                thread.Name = "SqlServerStandIn connection";
                 thread.Start();
             }
         }
