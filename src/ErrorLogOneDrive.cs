@@ -60,7 +60,7 @@ namespace OneDriveClassifier
                     // ilogId 1 names the file after the profile alone.
                     string lDestinationFile = ExecutionPath + @"\Logs\" + filename + strProfileName + ".txt";
                     System.IO.File.AppendAllText(lDestinationFile, DateTime.Now.ToString() + "      " + Error + Environment.NewLine);
-                    IEnumerable<string> allFiles = System.IO.Directory.EnumerateFiles(ExecutionPath, "*.txt");
+                    IEnumerable<string> allFiles = System.IO.Directory.EnumerateFiles(ExecutionPath + @"\Logs", "*.txt");
                     foreach (var currentFile in allFiles)
                     {
 

@@ -14,6 +14,8 @@ using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using System.Xml.Serialization;
 using Microsoft.SharePoint.Client;
+using Microsoft.VisualBasic;
+using Microsoft.VisualBasic.CompilerServices;
 using XMLManager;
 using File = System.IO.File;
 
@@ -211,8 +213,8 @@ namespace OneDriveClassifier
                     new SqlParameter("@SiteCollectionURL", siteURL),
                     new SqlParameter("@WebURL", WebURL),
                     new SqlParameter("@ListName", ListName),
-                    new SqlParameter("@ObjectType", ObjectName),
-                    new SqlParameter("@ObjectName", ""),
+                    new SqlParameter("@ObjectType", ObjectType),
+                    new SqlParameter("@ObjectName", ObjectName),
                     new SqlParameter("@ErrorMessage", ErrorMsg),
                     new SqlParameter("@ErrorTime", currentTime),
                     new SqlParameter("@Criticality", Criticality));
@@ -582,7 +584,7 @@ namespace OneDriveClassifier
                                                                     ExecuteCommand(sql_del, new SqlParameter("@AbsolutePath", absolutePath));
 
                                                                     WriteErrorLog("ODReclassification", "List Item does not exist with the same name or id");
-                                                                    logError(nProfileId, CentralAdminURL, "DCOD", absolutePath, listItemName, listItemID, siteURL, webURL, listName, "", "", "Could not reclassify: Object could not be found", "Low");
+                                                                    logError(nProfileId, CentralAdminURL, "RCOD", absolutePath, listItemName, listItemID, siteURL, webURL, listName, "", "", "Could not reclassify: Object could not be found", "Low");
                                                                     continue;
                                                                 }
                                                             }
@@ -614,7 +616,7 @@ namespace OneDriveClassifier
                                                                 ExecuteCommand(sql_del, new SqlParameter("@AbsolutePath", absolutePath));
 
                                                                 WriteErrorLog("ODReclassification", "List Item does not exist with the same name or id");
-                                                                logError(nProfileId, CentralAdminURL, "DCOD", absolutePath, listItemName, listItemID, siteURL, webURL, listName, "", "", "Could not reclassify: Object could not be found", "Low");
+                                                                logError(nProfileId, CentralAdminURL, "RCOD", absolutePath, listItemName, listItemID, siteURL, webURL, listName, "", "", "Could not reclassify: Object could not be found", "Low");
                                                                 continue;
                                                             }
                                                         }
@@ -671,10 +673,9 @@ namespace OneDriveClassifier
 
                                                     foreach (Field obj in objSPFields)
                                                     {
-                                                        // The exclusions are compared against InternalName,
-                                                        // so an entry only matches when a field's internal
-                                                        // name equals this text exactly.
-                                                        if (!systemtags.Contains(obj.InternalName))
+                                                        // The exclusions are display names, so they are
+                                                        // compared against the field's Title.
+                                                        if (!systemtags.Contains(obj.Title))
                                                         {
                                                             predefinedFields.Add(obj.InternalName);
                                                         }
@@ -731,7 +732,7 @@ namespace OneDriveClassifier
                                                                     ExecuteCommand(sql_del, new SqlParameter("@AbsolutePath", absolutePath));
 
                                                                     WriteErrorLog("ODReclassification", "List Item does not exist with the same name or id");
-                                                                    logError(nProfileId, CentralAdminURL, "DCOD", absolutePath, listItemName, listItemID, siteURL, webURL, listName, "", "", "Could not reclassify: Object could not be found", "Low");
+                                                                    logError(nProfileId, CentralAdminURL, "RCOD", absolutePath, listItemName, listItemID, siteURL, webURL, listName, "", "", "Could not reclassify: Object could not be found", "Low");
                                                                     continue;
                                                                 }
                                                             }
@@ -763,8 +764,6 @@ namespace OneDriveClassifier
                                                                 WHERE AbsolutePath = @AbsolutePath";
                                                                 ExecuteCommand(sql_del, new SqlParameter("@AbsolutePath", absolutePath));
 
-                                                                // This branch logs under the RCOD type, while the
-                                                                // earlier not-found branches log DCOD.
                                                                 logError(nProfileId, CentralAdminURL, "RCOD", absolutePath, listItemName, listItemID, siteURL, webURL, listName, "", "", "Could not reclassify: Object could not be found", "Low");
                                                                 continue;
                                                             }
@@ -944,12 +943,14 @@ namespace OneDriveClassifier
                                                             {
                                                                 // Skipped items keep their existing database row.
                                                                 // Only items that are classified with no tags have
-                                                                // their row removed.
-                                                                if (ObjProfile.FileMask.Mode == "Include Selected" && NormalFileTypes.FindIndex(x => x.Equals(contentType2, StringComparison.OrdinalIgnoreCase)) == -1)
+                                                                // their row removed. A wildcard mask matches the end
+                                                                // of the path: "*.doc?" and "doc?" both match "a.docx".
+                                                                bool bWildCardMatch = WildCardFileTypes.Exists(x => LikeOperator.LikeString(absPath, "*" + x.TrimStart('*'), CompareMethod.Text));
+                                                                if (ObjProfile.FileMask.Mode == "Include Selected" && NormalFileTypes.FindIndex(x => x.Equals(contentType2, StringComparison.OrdinalIgnoreCase)) == -1 && !bWildCardMatch)
                                                                 {
                                                                     continue;
                                                                 }
-                                                                else if (ObjProfile.FileMask.Mode == "Exclude Selected" && NormalFileTypes.FindIndex(x => x.Equals(contentType2, StringComparison.OrdinalIgnoreCase)) != -1)
+                                                                else if (ObjProfile.FileMask.Mode == "Exclude Selected" && (NormalFileTypes.FindIndex(x => x.Equals(contentType2, StringComparison.OrdinalIgnoreCase)) != -1 || bWildCardMatch))
                                                                 {
                                                                     continue;
                                                                 }
@@ -1052,7 +1053,7 @@ namespace OneDriveClassifier
                                                                     }
                                                                     else
                                                                     {
-                                                                        logError(nProfileId, CentralAdminURL, "DCOD", absolutePath, listItemName, listItemID, siteURL, webURL, listName, "", "", "Could not reclassify: Object could not be accessed", "Low");
+                                                                        logError(nProfileId, CentralAdminURL, "RCOD", absolutePath, listItemName, listItemID, siteURL, webURL, listName, "", "", "Could not reclassify: Object could not be accessed", "Low");
                                                                         // A failed tag write is logged as not accessible,
                                                                         // and the status files are not written for this
                                                                         // item.
@@ -1184,12 +1185,12 @@ namespace OneDriveClassifier
                                         {
                                             objClientContext.Dispose();
                                         }
+                                        // The engine is disposed only after the client context and
+                                        // classifier are finished, also when a query throws.
+                                        objDD.Dispose();
                                     }
 
                                 }
-                                // The engine is disposed only after the client context and
-                                // classifier are finished.
-                                objDD.Dispose();
                             }
                             else
                             {
@@ -1379,6 +1380,7 @@ namespace OneDriveClassifier
                                         if (sFolder.FolderPath == siteURL && sFolder.SiteCollectionSelected == 1)
                                         {
                                             ObjProfile = profile;
+                                            m_ObjProfile_M = profile;
                                             bIsSiteCollectionURL = true;
                                             WriteErrorLog("ODDeclassification", "Site collection selected in another profile with ID: " + profile.ProfileID.ToString());
                                             break;
@@ -1848,17 +1850,13 @@ namespace OneDriveClassifier
                                                         // on its first entry, so risk, monetary value and
                                                         // count are never added twice for the same name.
                                                         Dictionary<string, PatternElement> patterns = new Dictionary<string, PatternElement>();
-                                                        var xRoot = new XmlRootAttribute();
                                                         tagString = tagString.Replace("\n", "");
                                                         tagString = tagString.Replace("\r", "");
-                                                        xRoot.ElementName = "ps";
-                                                        xRoot.IsNullable = true;
                                                         List<PatternSPDDC> patListSPDDC = new List<PatternSPDDC>();
-                                                        // The root element is overridden to "ps" so the
-                                                        // stored markup deserializes without a matching
-                                                        // attribute on the type. Newlines are stripped first
-                                                        // so the serializer sees one continuous fragment.
-                                                        XmlSerializer objXmlSerializerSP = new XmlSerializer(typeof(PatternSPDDCSet), xRoot);
+                                                        // The shared serializer reads the "ps" root. Newlines
+                                                        // are stripped first so the serializer sees one
+                                                        // continuous fragment.
+                                                        XmlSerializer objXmlSerializerSP = Tagging.PatternSetSerializer;
                                                         using (StringReader stringReader = new StringReader(tagString))
                                                         {
                                                             patSetSPDDC = (PatternSPDDCSet)objXmlSerializerSP.Deserialize(stringReader);

@@ -18,6 +18,11 @@ namespace OneDriveClassifier
         #region Variables & Properties
         private bool disposed = false;
         private Component component = new System.ComponentModel.Component();
+        /// <summary>
+        /// Reads a "&lt;ps&gt;" pattern set. Built once: a serializer built with a root attribute
+        /// generates an assembly each time, and those are never unloaded.
+        /// </summary>
+        internal static readonly XmlSerializer PatternSetSerializer = new XmlSerializer(typeof(PatternSPDDCSet), new XmlRootAttribute { ElementName = "ps", IsNullable = true });
 
         #endregion
 
@@ -126,7 +131,7 @@ namespace OneDriveClassifier
                 else
                 {
                     listItem["Modified"] = objModifyDetails.ByTime;
-                    listItem.FieldValues["Editor"] = objModifyDetails.ByName;
+                    listItem["Editor"] = objModifyDetails.ByName;
                     listItem["LSTag1"] = spTagValue;
                     listItem["LSTag2"] = "*" + strProfileCheckSum + ";";
                     listItem["LSTag3"] = "*" + strOldDateTime + ";";
@@ -711,10 +716,7 @@ namespace OneDriveClassifier
                             if (!String.IsNullOrEmpty(strString))
                             {
                                 PatternSPDDCSet patternsSPSet = null;
-                                XmlRootAttribute xRoot = new XmlRootAttribute();
-                                xRoot.ElementName = "ps";
-                                xRoot.IsNullable = true;
-                                XmlSerializer serializer = new XmlSerializer(typeof(PatternSPDDCSet), xRoot);
+                                XmlSerializer serializer = PatternSetSerializer;
                                 using (StringReader reader = new StringReader(strString))
                                 {
                                     patternsSPSet = (PatternSPDDCSet)serializer.Deserialize(reader);
@@ -820,11 +822,12 @@ namespace OneDriveClassifier
         {
             string strTag = string.Empty;
             int counter = 0;
+            ClientContext context = null;
             try
             {
                  NetworkCredential tempCredentials = new NetworkCredential("administrator", "<password>", "<domain>");
                 string siteURL = "http://sharepoint.example:1856/";
-                ClientContext context = new ClientContext(siteURL);
+                context = new ClientContext(siteURL);
                 context.Credentials = tempCredentials;
                 context.AuthenticationMode = ClientAuthenticationMode.Default;
                 context.ExecutingWebRequest += new EventHandler<WebRequestEventArgs>(clientContext_ExecutingWebRequest);
@@ -862,10 +865,16 @@ namespace OneDriveClassifier
                     }
                 }
                 context.ExecuteQuery();
-                context.Dispose();
             }
             catch (Exception ex)
             {
+            }
+            finally
+            {
+                if (context != null)
+                {
+                    context.Dispose();
+                }
             }
             return strTag;
         }

@@ -50,6 +50,7 @@ namespace OneDriveClassifier.Tests
             new ODREDEClassification().DeClassifyOD(new[] { Request(1, "Payment.txt", "Credit Card Number", "99") }.ToList(), Profiles(ProfileWithEmail(1)));
 
             Assert.DoesNotContain("Credit Card Number", (string)ReadItem(1)["LSTag1"]);
+            Assert.Contains("UPDATE tblOneDriveSensitiveData", Journal());
         }
     }
 }

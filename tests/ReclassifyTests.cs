@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using XMLManager;
@@ -29,24 +30,26 @@ namespace OneDriveClassifier.Tests
         [Fact]
         public void FileMasksAndOcrSwitchSkipWhatTheySelect()
         {
-            WriteSite(true, Item(1, "a.txt", CreditCardText), Item(2, "b.csv", CreditCardText), Item(3, "c.png", CreditCardText), Item(4, "d.txt", CreditCardText));
+            WriteSite(true, Item(1, "a.txt", CreditCardText), Item(2, "b.csv", CreditCardText), Item(3, "c.png", CreditCardText), Item(4, "d.txt", CreditCardText),
+                Item(5, "e.json", CreditCardText), Item(6, "f.csv", CreditCardText));
             Profile objProfile = NewProfile("Masks");
-            objProfile.FileMask.Masks.FileTypes.Add("png");
+            objProfile.FileMask.Masks.FileTypes.AddRange(new[] { "png", "*.js?n" });
 
-            new ODREDEClassification().ClassifySelectedOD(new[] { Request(1, "a.txt"), Request(2, "b.csv"), Request(3, "c.png") }.ToList(), Profiles(objProfile));
+            new ODREDEClassification().ClassifySelectedOD(new[] { Request(1, "a.txt"), Request(2, "b.csv"), Request(3, "c.png"), Request(5, "e.json") }.ToList(), Profiles(objProfile));
 
             Assert.NotNull(ReadItem(1)["LSTag1"]);
             Assert.Null(ReadItem(2)["LSTag1"]);
             Assert.Null(ReadItem(3)["LSTag1"]);
+            Assert.NotNull(ReadItem(5)["LSTag1"]);
 
             objProfile.FileMask.Mode = "Exclude Selected";
-            objProfile.FileMask.Masks.FileTypes.Remove("png");
+            objProfile.FileMask.Masks.FileTypes = new List<string> { ".txt", "*.cs?" };
             objProfile.FileMask.OCREnabled = 1;
-            new ODREDEClassification().ClassifySelectedOD(new[] { Request(2, "b.csv"), Request(3, "c.png"), Request(4, "d.txt") }.ToList(), Profiles(objProfile));
+            new ODREDEClassification().ClassifySelectedOD(new[] { Request(3, "c.png"), Request(4, "d.txt"), Request(6, "f.csv") }.ToList(), Profiles(objProfile));
 
-            Assert.NotNull(ReadItem(2)["LSTag1"]);
             Assert.NotNull(ReadItem(3)["LSTag1"]);
             Assert.Null(ReadItem(4)["LSTag1"]);
+            Assert.Null(ReadItem(6)["LSTag1"]);
         }
 
         [Fact]

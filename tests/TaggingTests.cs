@@ -9,10 +9,12 @@ namespace OneDriveClassifier.Tests
         private const string Tag = "<ps><p><n>US SSN</n><rl>4</rl><c>1</c><cn>High</cn><mv>100</mv></p></ps>";
         private const string Compliance = "<crm><cps><t>PII</t></cps><rlt>4</rlt><mvt>100</mvt><count>1</count></crm>";
 
-        private bool TagItem(Tagging objTagging, ClientContext context, Web web, List list, ListItem item)
+        private const string Bob = "i:0#.f|membership|bob@contoso.com";
+
+        private bool TagItem(Tagging objTagging, ClientContext context, Web web, List list, ListItem item, bool bisOnline = true)
         {
-            return objTagging.TagObject(true, NewProfile("Tagging"), context, list, item, "a.txt", DocumentsUrl + "a.txt", web, SiteUrl, Tag, "",
-                new ModifyDetails { ByTime = new DateTime(2024, 1, 2, 3, 4, 5) }, true, Compliance);
+            return objTagging.TagObject(bisOnline, NewProfile("Tagging"), context, list, item, "a.txt", DocumentsUrl + "a.txt", web, SiteUrl, Tag, "",
+                new ModifyDetails { ByTime = new DateTime(2024, 1, 2, 3, 4, 5), ByName = new FieldUserValue { LookupValue = Bob } }, true, Compliance);
         }
 
         [Fact]
@@ -49,7 +51,7 @@ namespace OneDriveClassifier.Tests
                 Web web = context.Web;
                 List list = web.Lists.GetByTitle("Documents");
                 ListItem item = list.GetItemById(1);
-                Assert.True(TagItem(objTagging, context, web, list, item));
+                Assert.True(TagItem(objTagging, context, web, list, item, false));
 
                 Assert.Equal(objTagging.GetSPTag(Tag), objTagging.GetTaxonomyField(context, item, list, "a.txt", Tag));
 
@@ -59,6 +61,8 @@ namespace OneDriveClassifier.Tests
             Assert.Equal("", objItem["LSTag1"]);
             Assert.Equal("", objItem["LSTag2"]);
             Assert.Equal(new Tagging().GetSPTag(Compliance), objItem["LSTag4"]);
+            Assert.Equal(Bob, ((FieldUserValue)objItem["Editor"]).LookupValue);
+            Assert.Equal(new DateTime(2024, 1, 2, 3, 4, 5), objItem["Modified"]);
         }
     }
 }

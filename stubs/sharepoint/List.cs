@@ -128,7 +128,6 @@ namespace Microsoft.SharePoint.Client
     {
         private readonly List m_objList;
         private Dictionary<string, object> m_dictValues;
-        private Dictionary<string, string> m_dictLoaded = new Dictionary<string, string>();
         private HashSet<string> m_setAssigned = new HashSet<string>();
 
         internal ListItem(ClientRuntimeContext context, List objList, int nId)
@@ -144,8 +143,8 @@ namespace Microsoft.SharePoint.Client
         public File File { get; private set; }
 
         /// <summary>
-        /// The item's values as loaded, plus changes not yet saved. Assigning to it (as to the indexer)
-        /// is a change that the next Update or SystemUpdate saves.
+        /// The item's values as loaded, plus changes not yet saved. Only the indexer makes a change that
+        /// the next Update or SystemUpdate saves; assigning to this dictionary changes the local copy alone.
         /// </summary>
         public Dictionary<string, object> FieldValues
         {
@@ -214,25 +213,15 @@ namespace Microsoft.SharePoint.Client
         {
             XElement objItem = Element;
             m_dictValues = ReadValues(objItem, m_objList.Element);
-            m_dictLoaded = m_dictValues.ToDictionary(objPair => objPair.Key, objPair => SiteStore.ToText(objPair.Value));
             m_setAssigned.Clear();
         }
 
         private void QueueSave(bool bUpdate)
         {
             Dictionary<string, object> dictChanges = new Dictionary<string, object>();
-            if (m_dictValues != null)
+            foreach (string strName in m_setAssigned)
             {
-                foreach (KeyValuePair<string, object> objPair in m_dictValues)
-                {
-                    string strLoaded;
-                    if (m_setAssigned.Contains(objPair.Key)
-                        || !m_dictLoaded.TryGetValue(objPair.Key, out strLoaded)
-                        || strLoaded != SiteStore.ToText(objPair.Value))
-                    {
-                        dictChanges[objPair.Key] = objPair.Value;
-                    }
-                }
+                dictChanges[strName] = m_dictValues[strName];
             }
             Context.Enqueue(() => Save(dictChanges, bUpdate));
         }
