@@ -974,8 +974,8 @@ namespace OneDriveClassifier
 
                                                         #region "Classify list item"
 
-                                                        var Copilot = new List<string>();
-                                                        var AIApp = new List<string>();
+                                                        var complianceTags = new List<string>();
+                                                        var tagsForDB = new List<string>();
 
                                                         // Classification fills the status, file, name, path,
                                                         // time and modify details through ref parameters.
@@ -983,7 +983,7 @@ namespace OneDriveClassifier
                                                         // tagging and the success record.
                                                         siteTags = objSPClassification.ClassifyListItemMain(predefinedFields, bIsSharepoint, ObjProfile, ref objDD, objClientContext, objSPList, objSPListItem, objWeb,
                                                                 siteURL, isSharedByInfo, ref classificationStatus, ref errorStatus, ref objSPDDCFile, ref targetObjectName, ref filePath, ref siteCollURL,
-                                                                ref metaModifiedTime, ref modifyInfo, ref bIsModifiedTimeVerified, ref Copilot, ref AIApp);
+                                                                ref metaModifiedTime, ref modifyInfo, ref bIsModifiedTimeVerified, ref complianceTags, ref tagsForDB);
                                                         WriteErrorLog("ODReclassification", "tag created");
 
                                                         predefinedFields.Clear();
@@ -998,8 +998,8 @@ namespace OneDriveClassifier
                                                             using (Tagging objTagging = new Tagging())
                                                             {
                                                                 tagText = objTagging.GetTagString(siteTags, false);
-                                                                complianceTag = objTagging.GetComplianceTag(Copilot);
-                                                                string AIAppTag = objTagging.GetTagString(AIApp, true);
+                                                                complianceTag = objTagging.GetComplianceTag(complianceTags);
+                                                                string tagTextForDB = objTagging.GetTagString(tagsForDB, true);
                                                                 if (!string.IsNullOrEmpty(tagText) && !string.IsNullOrEmpty(complianceTag))
                                                                 {
                                                                     if (objTagging.TagObject(bIsSharepoint, ObjProfile, objClientContext, objSPList, objSPListItem, targetObjectName, filePath, objWeb, siteURL, tagText, metaModifiedTime,
@@ -1047,7 +1047,7 @@ namespace OneDriveClassifier
 
                                                                         // The success data is added to classificationStatus,
                                                                         // which is written to the .tmp cache file below.
-                                                                        objSPClassification.SuccessReportTempfuntionForDB(objDataTable, AIAppTag, ref classificationStatus);
+                                                                        objSPClassification.SuccessReportTempfuntionForDB(objDataTable, tagTextForDB, ref classificationStatus);
 
                                                                         WriteErrorLog("ODReclassification", "Reclassification data saved in local folder");
                                                                     }

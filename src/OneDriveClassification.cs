@@ -27,15 +27,15 @@ namespace OneDriveClassifier
         /// <summary>
         /// Reads the item's file as UTF-8 text with the string values of predefinedFields and finds
         /// the profile's patterns in it. Found patterns give one tag string (returned), the same
-        /// with template names (AIApp) and the compliance tag (Copilot). Nothing found gives an
-        /// empty list; an unreadable item appends a failed record to errorStatus and gives an
-        /// empty list.
+        /// with template names (tagsForDB) and the compliance tag (complianceTags). Nothing found
+        /// gives an empty list; an unreadable item appends a failed record to errorStatus and gives
+        /// an empty list.
         /// </summary>
         public List<string> ClassifyListItemMain(List<string> predefinedFields, bool bIsSharepoint, Profile objProfile, ref DDEngine.DataDiscovery objDD,
             ClientContext context, List objSPList, ListItem objSPListItem, Web objWeb, string siteURL, bool isSharedByInfo,
             ref string classificationStatus, ref string errorStatus, ref Microsoft.SharePoint.Client.File objSPDDCFile, ref string targetObjectName,
             ref string filePath, ref string siteCollURL, ref string metaModifiedTime, ref ModifyDetails modifyInfo, ref bool bIsModifiedTimeVerified,
-            ref List<string> Copilot, ref List<string> AIApp)
+            ref List<string> complianceTags, ref List<string> tagsForDB)
         {
             List<string> listTags = new List<string>();
             try
@@ -75,9 +75,9 @@ namespace OneDriveClassifier
                     using (Tagging objTagging = new Tagging())
                     {
                         listTags.Add(objTagging.GetSerializeString(dictFound, false));
-                        AIApp.Add(objTagging.GetSerializeString(dictFound, true));
+                        tagsForDB.Add(objTagging.GetSerializeString(dictFound, true));
                     }
-                    Copilot.Add(GetComplianceTag(objProfile, dictFound));
+                    complianceTags.Add(GetComplianceTag(objProfile, dictFound));
                 }
             }
             catch (Exception ex)
@@ -130,7 +130,7 @@ namespace OneDriveClassifier
         /// Appends one success record for the database loader, in PatternSPCollection's element
         /// names, with the item's pattern set (template names included) as its &lt;ps&gt;.
         /// </summary>
-        public void SuccessReportTempfuntionForDB(SuccessDataTable objDataTable, string AIAppTag, ref string classificationStatus)
+        public void SuccessReportTempfuntionForDB(SuccessDataTable objDataTable, string tagTextForDB, ref string classificationStatus)
         {
             classificationStatus += "<pfs>"
                 + "<pi>" + objDataTable.ProfileId + "</pi>"
@@ -147,7 +147,7 @@ namespace OneDriveClassifier
                 + "<lct>" + SecurityElement.Escape(objDataTable.LastClassifyTime) + "</lct>"
                 + "<do>" + SecurityElement.Escape(objDataTable.DataOwner) + "</do>"
                 + "<lmt>" + SecurityElement.Escape(objDataTable.LastModifiedTime) + "</lmt>"
-                + AIAppTag
+                + tagTextForDB
                 + "</pfs>";
         }
 
