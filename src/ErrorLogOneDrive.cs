@@ -26,8 +26,8 @@ namespace OneDriveClassifier
                 string strEntry = Assembly.GetEntryAssembly().Location;
                 string strPath = strEntry.TrimEnd('\\');
                 DirectoryInfo dirInfo = Directory.GetParent(strPath.EndsWith("\\") ? strPath : strPath + "\\");
-                string strSplIndex = dirInfo.Parent.FullName;
-                return strSplIndex;
+                string strFolderPath = dirInfo.Parent.FullName;
+                return strFolderPath;
             }
         }
         /// <summary>
@@ -40,21 +40,21 @@ namespace OneDriveClassifier
             {
                 string filename = string.Empty;
                 string SvcPath = string.Empty;
-                string strath = string.Empty;
+                string strSwitchFolder = string.Empty;
                 if (ilogId == 0)
                 {
                     filename = "OneDrive_log_";
                     SvcPath = ExecutionPath;
-                    strath = SvcPath.TrimEnd('\\') + "\\" + "AddOneDriveLog";
+                    strSwitchFolder = SvcPath.TrimEnd('\\') + "\\" + "AddOneDriveLog";
                 }
                 if (ilogId == 1)
                 {
                     filename = string.Empty;
                     SvcPath = ExecutionPath;
-                    strath = SvcPath.TrimEnd('\\') + "\\" + "AddOneDriveDBLog";
+                    strSwitchFolder = SvcPath.TrimEnd('\\') + "\\" + "AddOneDriveDBLog";
                 }
 
-                if (Directory.Exists(strath))
+                if (Directory.Exists(strSwitchFolder))
                 {
 
                     // ilogId 1 names the file after the profile alone.

@@ -934,23 +934,23 @@ namespace OneDriveClassifier
                                                             // FileRef, including the dot, to compare with the
                                                             // masks. A path with no dot makes LastIndexOf return
                                                             // -1, and Substring(-1) throws into the item catch.
-                                                            string contentType2 = absPath.Substring(absPath.LastIndexOf('.')).ToLower();
+                                                            string fileExtension = absPath.Substring(absPath.LastIndexOf('.')).ToLower();
                                                             var targetContentType = absPath.Substring(absPath.LastIndexOf('.') + 1).ToLower();
-                                                            Int32 num;
+                                                            Int32 numericFileType;
                                                             // Numeric extensions skip the include/exclude mask
                                                             // test, so those files are never filtered by mask.
-                                                            if (!Int32.TryParse(targetContentType, out num))
+                                                            if (!Int32.TryParse(targetContentType, out numericFileType))
                                                             {
                                                                 // Skipped items keep their existing database row.
                                                                 // Only items that are classified with no tags have
                                                                 // their row removed. A wildcard mask matches the end
                                                                 // of the path: "*.doc?" and "doc?" both match "a.docx".
                                                                 bool bWildCardMatch = WildCardFileTypes.Exists(x => LikeOperator.LikeString(absPath, "*" + x.TrimStart('*'), CompareMethod.Text));
-                                                                if (ObjProfile.FileMask.Mode == "Include Selected" && NormalFileTypes.FindIndex(x => x.Equals(contentType2, StringComparison.OrdinalIgnoreCase)) == -1 && !bWildCardMatch)
+                                                                if (ObjProfile.FileMask.Mode == "Include Selected" && NormalFileTypes.FindIndex(x => x.Equals(fileExtension, StringComparison.OrdinalIgnoreCase)) == -1 && !bWildCardMatch)
                                                                 {
                                                                     continue;
                                                                 }
-                                                                else if (ObjProfile.FileMask.Mode == "Exclude Selected" && (NormalFileTypes.FindIndex(x => x.Equals(contentType2, StringComparison.OrdinalIgnoreCase)) != -1 || bWildCardMatch))
+                                                                else if (ObjProfile.FileMask.Mode == "Exclude Selected" && (NormalFileTypes.FindIndex(x => x.Equals(fileExtension, StringComparison.OrdinalIgnoreCase)) != -1 || bWildCardMatch))
                                                                 {
                                                                     continue;
                                                                 }
@@ -960,7 +960,7 @@ namespace OneDriveClassifier
                                                             // classification, so their rows stay as they were.
                                                             if (ObjProfile.FileMask.OCREnabled == 0)
                                                             {
-                                                                if (imgExtension.FindIndex(x => x.Equals(contentType2, StringComparison.OrdinalIgnoreCase)) != -1)
+                                                                if (imgExtension.FindIndex(x => x.Equals(fileExtension, StringComparison.OrdinalIgnoreCase)) != -1)
                                                                 {
                                                                     continue;
                                                                 }
@@ -1688,8 +1688,8 @@ namespace OneDriveClassifier
                                                     // throws) or empty, the code falls back to
                                                     // FileLeafRef.
                                                     string targetFileExtenstion = targetObjectName.Substring(targetObjectName.LastIndexOf('.') + 1);
-                                                    int x;
-                                                    if (int.TryParse(targetFileExtenstion, out x))
+                                                    int numericExtension;
+                                                    if (int.TryParse(targetFileExtenstion, out numericExtension))
                                                     {
                                                         try
                                                         {
@@ -1993,9 +1993,9 @@ namespace OneDriveClassifier
                                                         // Delete all files classification results indexes from DB for all file/calssification types
 
 
-                                                        char[] magic = { ';', ' ' };
-                                                        classificationType = classificationType.TrimStart(magic);
-                                                        complianceTagging = complianceTagging.TrimStart(magic);
+                                                        char[] charsToTrim = { ';', ' ' };
+                                                        classificationType = classificationType.TrimStart(charsToTrim);
+                                                        complianceTagging = complianceTagging.TrimStart(charsToTrim);
 
                                                         string sql_Del = "";
                                                         // When nothing survives (no names and all totals
