@@ -81,7 +81,6 @@ namespace OneDriveClassifier
             }
             catch (Exception ex)
             {
-                var exc = ex.Message;
             }
         }
 

@@ -49,7 +49,6 @@ namespace OneDriveClassifier
             // is parsed alone. A non-hex pair throws FormatException, and callers catch this to
             // fall back to the raw text.
             input = new string(input.Reverse().ToArray());
-            int passlength = input.Length;
             string result = "";
             while (input.Length > 0)
             {
@@ -423,9 +422,8 @@ namespace OneDriveClassifier
 
                         try
                         {
-                            Profile ObjProfile = new Profile();
                             IEnumerable<Profile> lstProfile = pProfileList.Value.AsEnumerable<Profile>().Where(profile => profile.ProfileID == nProfileId);
-                            ObjProfile = lstProfile.FirstOrDefault();
+                            Profile ObjProfile = lstProfile.FirstOrDefault();
                             // The selected profile is kept in a field. The central connection
                             // string and the cache folder paths below are read from it. With no
                             // match it becomes null, and the cache move at the end throws inside
@@ -569,14 +567,12 @@ namespace OneDriveClassifier
                                                                     ServerRelativePath = absolutePath.Replace(ExactSite, "");
 
                                                                     // Get file by server relative path
-                                                                    var o365File = objClientContext.Web.GetFileByServerRelativeUrl(ServerRelativePath);
+                                                                    objClientContext.Web.GetFileByServerRelativeUrl(ServerRelativePath);
                                                                     objClientContext.ExecuteQuery();
                                                                 }
                                                             }
                                                             catch (Exception ex)
                                                             {
-                                                                var excp = error.Message.ToString();
-
                                                                 if (ex.Message.Contains("not found"))
                                                                 {
                                                                     string sql_del = @"DELETE FROM [tblOneDriveSensitiveData]
@@ -719,7 +715,7 @@ namespace OneDriveClassifier
                                                                     ServerRelativePath = absolutePath.Replace(ExactSite, "");
 
                                                                     // Get file by server relative path
-                                                                    var o365File = objClientContext.Web.GetFileByServerRelativeUrl(ServerRelativePath);
+                                                                    objClientContext.Web.GetFileByServerRelativeUrl(ServerRelativePath);
                                                                     objClientContext.ExecuteQuery();
                                                                 }
                                                             }
@@ -821,7 +817,6 @@ namespace OneDriveClassifier
                                                         string errorStatus = string.Empty;
                                                         string tagText = string.Empty;
                                                         string complianceTag = string.Empty;
-                                                        string contentType = string.Empty;
                                                         Microsoft.SharePoint.Client.File objSPDDCFile = null;
                                                         string filePath = string.Empty;
                                                         string siteCollURL = string.Empty;
@@ -1368,7 +1363,7 @@ namespace OneDriveClassifier
                             // list order.
                             if (!bIsSiteCollectionURL)
                             {
-                                IEnumerable<Profile> lstAllProfile = pProfileList.Value.AsEnumerable<Profile>().Select(profile => profile);
+                                IEnumerable<Profile> lstAllProfile = pProfileList.Value.AsEnumerable<Profile>();
                                 WriteErrorLog("ODDeclassification", "Profile with above ID and site collection selected not found. Fetching in other profiles");
                                 foreach (Profile profile in lstAllProfile)
                                 {
@@ -1512,14 +1507,12 @@ namespace OneDriveClassifier
                                                             ServerRelativePath = absolutePath.Replace(ExactSite, "");
 
                                                             // Get file by server relative path
-                                                            var o365File = objClientContext.Web.GetFileByServerRelativeUrl(ServerRelativePath);
+                                                            objClientContext.Web.GetFileByServerRelativeUrl(ServerRelativePath);
                                                             objClientContext.ExecuteQuery();
                                                         }
                                                     }
                                                     catch (Exception ex)
                                                     {
-                                                        var excp = error.Message.ToString();
-
                                                         if (ex.Message.Contains("not found"))
                                                         {
                                                             WriteErrorLog("ODDeclassification", "List Item does not exist with same ID or name");
@@ -1627,7 +1620,7 @@ namespace OneDriveClassifier
                                                                 ServerRelativePath = absolutePath.Replace(ExactSite, "");
 
                                                                 // Get file by server relative path
-                                                                var o365File = objClientContext.Web.GetFileByServerRelativeUrl(ServerRelativePath);
+                                                                objClientContext.Web.GetFileByServerRelativeUrl(ServerRelativePath);
                                                                 objClientContext.ExecuteQuery();
                                                             }
                                                         }

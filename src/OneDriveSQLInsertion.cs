@@ -76,7 +76,6 @@ namespace OneDriveClassifier
                     Directory.CreateDirectory(m_ClassifiedDataPath);
                 }
 
-                DataAccessLayer.DatabaseInfo obj = new DataAccessLayer.DatabaseInfo();
                 ReadDBInfo("");
                 m_OldDBName = m_DBInfo.DatabaseName;
 
@@ -641,7 +640,6 @@ namespace OneDriveClassifier
                             _insertQueryWaitingList.Value.Enqueue(pathFile.FullName);
                         }
                     }
-                    listFileInfo.Count();
 
                     if (iEnumerateResidueDumpsCount > 30)
                     {
@@ -744,7 +742,6 @@ namespace OneDriveClassifier
                                 _insertQueryWaitingList.Value.Enqueue(pathFile.FullName);
                             }
                         }
-                        listFileInfo.Count();
 
                         if (iEnumerateResidueDumpsCount > 30)
                         {
@@ -822,7 +819,6 @@ namespace OneDriveClassifier
                                     _insertQueryWaitingList.Value.Enqueue(pathFile.FullName);
                                 }
                             }
-                            listFileInfo.Count();
 
                             if (iEnumerateResidueDumpsCount > 30)
                             {

@@ -196,7 +196,6 @@ namespace OneDriveClassifier
              string retValue;
             try
             {
-                string sttimeout = context.RequestTimeout.ToString();
                 int retryAttempts = 0;
                 int backoffInterval = delay;
                 // retryCount and delay must both be positive. Otherwise no query is sent and a
@@ -268,7 +267,6 @@ namespace OneDriveClassifier
             }
             catch (Exception Ex)
             {
-                string sttimeout = context.RequestTimeout.ToString();
                 retValue = "Failed: Outer Exception, " + Ex.Message.ToString();
             }
             return retValue;
@@ -835,8 +833,7 @@ namespace OneDriveClassifier
                 context.ExecuteQuery();
                 ListItemCollectionPosition pos = null;
                 List osList = context.Web.Lists.GetByTitle("MyDoc1");
-                CamlQuery camlQuery = new CamlQuery();
-                camlQuery = CamlQuery.CreateAllItemsQuery();
+                CamlQuery camlQuery = CamlQuery.CreateAllItemsQuery();
                 camlQuery.ListItemCollectionPosition = pos;
                 ListItemCollection collListItem = osList.GetItems(camlQuery);
                 context.Load(collListItem);
