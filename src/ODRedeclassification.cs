@@ -34,7 +34,7 @@ namespace OneDriveClassifier
         /// <summary>
         /// Profile Class Object 
         /// </summary>
-        private Profile m_ObjProfile_M;
+        private Profile m_ObjProfile;
 
         /// <summary>
         /// Function to decrypt the passed encrypted string. 
@@ -171,7 +171,7 @@ namespace OneDriveClassifier
 
                     byteval ^= 9000;
 
-                    // [3] Convert number to ASCII
+                    // Convert number to ASCII
                     byte[] ba = new Byte[1];
                     ba[0] = (byte)byteval;
                     byte[] baout = Encoding.Convert(Encoding.Default, Encoding.Unicode, ba);
@@ -269,9 +269,9 @@ namespace OneDriveClassifier
             // keeping the text after the last ">" of each piece. The order is server, database,
             // user, password, Windows-auth flag. Without a profile, an empty string is returned
             // and every command fails into the ODSQL log.
-            if (m_ObjProfile_M != null)
+            if (m_ObjProfile != null)
             {
-                string DBConnectionString = m_ObjProfile_M.DBConnectionString.ToString();
+                string DBConnectionString = m_ObjProfile.DBConnectionString.ToString();
                 string[] con = Regex.Split(DBConnectionString, "</");
 
                 string serverName = Regex.Split(con[0], ">").LastOrDefault();
@@ -428,7 +428,7 @@ namespace OneDriveClassifier
                             // string and the cache folder paths below are read from it. With no
                             // match it becomes null, and the cache move at the end throws inside
                             // its empty catch.
-                            m_ObjProfile_M = ObjProfile;
+                            m_ObjProfile = ObjProfile;
 
                             if (ObjProfile != null)
                             {
@@ -1114,11 +1114,11 @@ namespace OneDriveClassifier
                                             try
                                             {
                                                 //Start caching data and status in (logs/Status) directories
-                                                string tempSucessFilePath = directoryName + @"\DDCModule\OneDrCache\TempFileServer\" + m_ObjProfile_M.Name + @"\Success";
-                                                string SucessFilePath = directoryName + @"\DDCModule\OneDrCache\" + m_ObjProfile_M.Name + @"\Success";
+                                                string tempSucessFilePath = directoryName + @"\DDCModule\OneDrCache\TempFileServer\" + m_ObjProfile.Name + @"\Success";
+                                                string SucessFilePath = directoryName + @"\DDCModule\OneDrCache\" + m_ObjProfile.Name + @"\Success";
 
-                                                string tempFailedFilePath = directoryName + @"\DDCModule\OneDrCache\TempFileServer\" + m_ObjProfile_M.Name + @"\Failed";
-                                                string FailedFilePath = directoryName + @"\DDCModule\OneDrCache\" + m_ObjProfile_M.Name + @"\Failed";
+                                                string tempFailedFilePath = directoryName + @"\DDCModule\OneDrCache\TempFileServer\" + m_ObjProfile.Name + @"\Failed";
+                                                string FailedFilePath = directoryName + @"\DDCModule\OneDrCache\" + m_ObjProfile.Name + @"\Failed";
 
                                                 //Create a directory if not exists
                                                 if (!Directory.Exists(tempSucessFilePath))
@@ -1231,11 +1231,11 @@ namespace OneDriveClassifier
                 try
                 {
                     //Start caching data and status in (logs/Status) directories
-                    string tempSucessFilePath = directoryName + @"\DDCModule\OneDrCache\TempFileServer\" + m_ObjProfile_M.Name + @"\Success";
-                    string SucessFilePath = directoryName + @"\DDCModule\OneDrCache\" + m_ObjProfile_M.Name + @"\Success";
+                    string tempSucessFilePath = directoryName + @"\DDCModule\OneDrCache\TempFileServer\" + m_ObjProfile.Name + @"\Success";
+                    string SucessFilePath = directoryName + @"\DDCModule\OneDrCache\" + m_ObjProfile.Name + @"\Success";
 
-                    string tempFailedFilePath = directoryName + @"\DDCModule\OneDrCache\TempFileServer\" + m_ObjProfile_M.Name + @"\Failed";
-                    string FailedFilePath = directoryName + @"\DDCModule\OneDrCache\" + m_ObjProfile_M.Name + @"\Failed";
+                    string tempFailedFilePath = directoryName + @"\DDCModule\OneDrCache\TempFileServer\" + m_ObjProfile.Name + @"\Failed";
+                    string FailedFilePath = directoryName + @"\DDCModule\OneDrCache\" + m_ObjProfile.Name + @"\Failed";
 
                     //Create a directory if not exists
                     if (!Directory.Exists(tempSucessFilePath))
@@ -1346,7 +1346,7 @@ namespace OneDriveClassifier
                         {
                             IEnumerable<Profile> lstProfile = pProfileList.Value.AsEnumerable<Profile>().Where(profile => profile.ProfileID == nProfileId);
                             Profile ObjProfile = lstProfile.FirstOrDefault();
-                            m_ObjProfile_M = ObjProfile;
+                            m_ObjProfile = ObjProfile;
 
                             if (ObjProfile != null)
                             {
@@ -1375,7 +1375,7 @@ namespace OneDriveClassifier
                                         if (sFolder.FolderPath == siteURL && sFolder.SiteCollectionSelected == 1)
                                         {
                                             ObjProfile = profile;
-                                            m_ObjProfile_M = profile;
+                                            m_ObjProfile = profile;
                                             bIsSiteCollectionURL = true;
                                             WriteErrorLog("ODDeclassification", "Site collection selected in another profile with ID: " + profile.ProfileID.ToString());
                                             break;
